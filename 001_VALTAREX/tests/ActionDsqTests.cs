@@ -115,7 +115,7 @@ namespace CristalNet.NativeMessaging.Tests
             const string time = "2026-12-13T10:00:00.000Z";
             var reponse = ExecuteurActionTests.Executer(Signature.Replace("UPN", "paul@essai.example").Replace("PIN", "5678").Replace("TIME", time));
 
-            var certificat = new ServiceCle().Parcourir((session, c, id) => ServiceCle.ObtenirUpn(c) == "paul@essai.example" ? c : null);
+            var certificat = new ServiceCle().Parcourir((session, c, id) => ServiceCle.PorteUpn(c, "paul@essai.example") ? c : null);
             var signature = Convert.FromBase64String((string)reponse["ObjetObtenu"]);
             Assert.True(certificat.GetRSAPublicKey().VerifyData(Encoding.UTF8.GetBytes(time), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         }

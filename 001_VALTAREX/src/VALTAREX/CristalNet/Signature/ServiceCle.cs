@@ -28,7 +28,7 @@ namespace VALTAREX.CristalNet.Signature
     {
         public bool CleEstConnectee(string upn)
         {
-            return ObtenirUpns().Any(x => string.Equals(x, upn, StringComparison.OrdinalIgnoreCase));
+            return Parcourir((session, certificat, id) => PorteUpn(certificat, upn) ? certificat : null) != null;
         }
 
         public List<string> ObtenirUpns()
@@ -52,6 +52,11 @@ namespace VALTAREX.CristalNet.Signature
             return certificat.GetNameInfo(X509NameType.UpnName, false);
         }
 
+        internal static bool PorteUpn(X509Certificate2 certificat, string upn)
+        {
+            return string.Equals(ObtenirUpn(certificat), upn, StringComparison.OrdinalIgnoreCase);
+        }
+
         /// <summary>
         /// Walks the certificates of the plugged keys and hands each one, with its CKA_ID and an
         /// open session on its token, to traiter until it returns a value. The PKCS#11 library is
@@ -61,6 +66,7 @@ namespace VALTAREX.CristalNet.Signature
         {
             var fabriques = new Pkcs11InteropFactories();
             string chemin = ConfigurationManager.AppSettings["CheminLibrairiePkcs11"];
+            var modele = new List<IObjectAttribute> { fabriques.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE) };
 
             using (var librairie = fabriques.Pkcs11LibraryFactory.LoadPkcs11Library(fabriques, chemin, AppType.MultiThreaded))
             {
@@ -73,8 +79,6 @@ namespace VALTAREX.CristalNet.Signature
 
                     using (var session = slot.OpenSession(SessionType.ReadOnly))
                     {
-                        var modele = new List<IObjectAttribute> { fabriques.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE) };
-
                         foreach (var objet in session.FindAllObjects(modele))
                         {
                             var attributs = session.GetAttributeValue(objet, new List<CKA> { CKA.CKA_VALUE, CKA.CKA_ID });

@@ -21,7 +21,7 @@ namespace VALTAREX.CristalNet.Signature
             // The signing runs inside the walk, so the library stays loaded until it is done.
             return _serviceCle.Parcourir((session, certificat, id) =>
             {
-                if (!string.Equals(ServiceCle.ObtenirUpn(certificat), upn, StringComparison.OrdinalIgnoreCase))
+                if (!ServiceCle.PorteUpn(certificat, upn))
                 {
                     return null;
                 }
