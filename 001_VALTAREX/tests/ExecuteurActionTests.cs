@@ -64,14 +64,6 @@ namespace CristalNet.NativeMessaging.Tests
         }
 
         [Fact]
-        public void Exit_DonneExit()
-        {
-            var data = JObject.Parse("{\"action\":\"exit\",\"identifiantAppelant\":\"a4\"}");
-
-            Assert.Equal("exit", new ExecuteurAction().Executer(data));
-        }
-
-        [Fact]
         public void ActionInconnue_DonneUneErreurAvecLIdentifiant()
         {
             var reponse = Executer("{\"action\":\"Inconnue\",\"identifiantAppelant\":\"a5\"}");

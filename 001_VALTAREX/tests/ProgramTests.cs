@@ -56,29 +56,40 @@ namespace CristalNet.NativeMessaging.Tests
         public void PlusieursRequetes_ReponduesDansLOrdre_JusquALaFinDeLEntree()
         {
             var (codeSortie, reponses, erreur) = Lancer(
-                "{\"action\":\"EXIT\",\"identifiantAppelant\":\"p1\"}",
+                "{\"action\":\"Version\",\"identifiantAppelant\":\"p1\"}",
                 "{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p2\"}");
 
             Assert.Equal(0, codeSortie);
             Assert.Equal(2, reponses.Length);
-            Assert.Equal("exit", reponses[0]);
+            Assert.Contains("\"IdentifiantAppelant\":\"p1\"", reponses[0]);
             Assert.Contains("\"IdentifiantAppelant\":\"p2\"", reponses[1]);
             Assert.Equal(string.Empty, erreur);
         }
 
         [Fact]
-        public void LongueurNulle_ArreteLaBoucle()
+        public void Exit_ArreteLHoteSansReponse()
         {
-            var (codeSortie, reponses, _) = Lancer("{\"action\":\"EXIT\",\"identifiantAppelant\":\"p3\"}", "", "{\"action\":\"EXIT\",\"identifiantAppelant\":\"p4\"}");
+            var (codeSortie, reponses, _) = Lancer("{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p3\"}", "{\"action\":\"exit\",\"identifiantAppelant\":\"p4\"}", "{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p5\"}");
 
             Assert.Equal(0, codeSortie);
-            Assert.Equal(new[] { "exit" }, reponses);
+            Assert.Single(reponses);
+            Assert.Contains("\"IdentifiantAppelant\":\"p3\"", reponses[0]);
+        }
+
+        [Fact]
+        public void LongueurNulle_ArreteLaBoucle()
+        {
+            var (codeSortie, reponses, _) = Lancer("{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p6\"}", "", "{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p7\"}");
+
+            Assert.Equal(0, codeSortie);
+            Assert.Single(reponses);
+            Assert.Contains("\"IdentifiantAppelant\":\"p6\"", reponses[0]);
         }
 
         [Fact]
         public void JsonInvalide_RapporteSurLErreurStandardEtArrete()
         {
-            var (_, reponses, erreur) = Lancer("{pas du json", "{\"action\":\"EXIT\",\"identifiantAppelant\":\"p5\"}");
+            var (_, reponses, erreur) = Lancer("{pas du json", "{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p8\"}");
 
             Assert.Empty(reponses);
             Assert.Contains("JsonReaderException", erreur);

@@ -10,32 +10,35 @@ namespace VALTAREX.CristalNet.NomPosteTravail
         {
             // Obtenir le nom du poste de travail
 
-            var registryKey = Registry.CurrentUser.OpenSubKey("Volatile Environment", true);
-            // Local machine name, kept when no client name is found.
-            var computerName = Environment.MachineName;
-
-            // ExpandEnvironmentVariables returns an undefined variable's text unchanged, so any
-            // other result means CLIENTNAME is set, as in a remote session.
-            if (Environment.ExpandEnvironmentVariables("%CLIENTNAME%") != "%CLIENTNAME%")
+            using (var registryKey = Registry.CurrentUser.OpenSubKey("Volatile Environment", true))
             {
-                if (registryKey.GetValue("CLIENTNAME") != null)
-                {
-                    computerName = registryKey.GetValue("CLIENTNAME").ToString();
-                }
-                else
-                {
-                    // Without a direct value, the name is read from the first subkey of Volatile
-                    // Environment.
-                    var keyByVersion = registryKey.OpenSubKey(registryKey.GetSubKeyNames().First());
+                // Local machine name, kept when no client name is found.
+                var computerName = Environment.MachineName;
 
-                    if (keyByVersion != null && keyByVersion.GetValue("CLIENTNAME") != null)
+                // ExpandEnvironmentVariables returns an undefined variable's text unchanged, so any
+                // other result means CLIENTNAME is set, as in a remote session.
+                if (Environment.ExpandEnvironmentVariables("%CLIENTNAME%") != "%CLIENTNAME%")
+                {
+                    if (registryKey.GetValue("CLIENTNAME") != null)
                     {
-                        computerName = keyByVersion.GetValue("CLIENTNAME").ToString();
+                        computerName = registryKey.GetValue("CLIENTNAME").ToString();
+                    }
+                    else
+                    {
+                        // Without a direct value, the name is read from the first subkey of Volatile
+                        // Environment.
+                        using (var keyByVersion = registryKey.OpenSubKey(registryKey.GetSubKeyNames().First()))
+                        {
+                            if (keyByVersion != null && keyByVersion.GetValue("CLIENTNAME") != null)
+                            {
+                                computerName = keyByVersion.GetValue("CLIENTNAME").ToString();
+                            }
+                        }
                     }
                 }
-            }
 
-            return computerName;
+                return computerName;
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using VALTAREX.CristalNet.NativeMessaging.Message;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using System;
 
 namespace VALTAREX.CristalNet.NativeMessaging.Action
 {
@@ -67,10 +68,10 @@ namespace VALTAREX.CristalNet.NativeMessaging.Action
                     resultat = _actionDsq.ObtenirUpnsEtSubjectsDesCertificats();
                     break;
 
-                // This returns the bare text "exit", not a serialized result, and the main loop
-                // writes it like any other reply and keeps reading.
+                // The host stops at once, with no reply.
                 case "EXIT":
-                    return "exit";
+                    Environment.Exit(0);
+                    break;
 
                 default:
                     // Unknown actions still get a normal reply carrying the caller identifier.
