@@ -66,24 +66,17 @@ namespace CristalNet.NativeMessaging.Tests
             Assert.Equal(string.Empty, erreur);
         }
 
-        [Fact]
-        public void Exit_ArreteLHoteSansReponse()
+        // The exit action and a zero length both stop the host before the next request.
+        [Theory]
+        [InlineData("{\"action\":\"exit\",\"identifiantAppelant\":\"p4\"}")]
+        [InlineData("")]
+        public void ExitOuLongueurNulle_ArreteLHoteSansReponse(string arret)
         {
-            var (codeSortie, reponses, _) = Lancer("{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p3\"}", "{\"action\":\"exit\",\"identifiantAppelant\":\"p4\"}", "{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p5\"}");
+            var (codeSortie, reponses, _) = Lancer("{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p3\"}", arret, "{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p5\"}");
 
             Assert.Equal(0, codeSortie);
             Assert.Single(reponses);
             Assert.Contains("\"IdentifiantAppelant\":\"p3\"", reponses[0]);
-        }
-
-        [Fact]
-        public void LongueurNulle_ArreteLaBoucle()
-        {
-            var (codeSortie, reponses, _) = Lancer("{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p6\"}", "", "{\"action\":\"Inconnue\",\"identifiantAppelant\":\"p7\"}");
-
-            Assert.Equal(0, codeSortie);
-            Assert.Single(reponses);
-            Assert.Contains("\"IdentifiantAppelant\":\"p6\"", reponses[0]);
         }
 
         [Fact]
