@@ -101,7 +101,7 @@ namespace VALTAREX.CristalNet.NativeMessaging.Action
 
                 // Same extraction as the validator, so the signed text is the raw time string
                 // without its quotes, not only its first 24 characters.
-                string time = data.GetValue("time", StringComparison.InvariantCultureIgnoreCase).ToString(Formatting.None).Trim(new char[] { '"' });
+                string time = data.GetValue("time", StringComparison.InvariantCultureIgnoreCase).ToString(Formatting.None).Trim('"');
                 // The pin may be an empty string here, since validation only requires it to be
                 // present.
                 string pin = data["pin"].ToString();

@@ -1,4 +1,3 @@
-using VALTAREX.CristalNet.NativeMessaging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -51,29 +50,25 @@ namespace VALTAREX.CristalNet.NativeMessaging.Message
 
         public JObject Lire()
         {
-            int length = 0;
             char[] buffer;
             var stdin = Console.OpenStandardInput();
 
-            byte[] slength;
+            byte[] msgLength = new byte[4];
+            // Disposing the reader also closes the standard input stream it wraps.
+            using (var reader = new BinaryReader(stdin))
             {
-                slength = new byte[4];
-                // Disposing the reader also closes the standard input stream it wraps.
-                using (var reader = new BinaryReader(stdin))
+                // The number of bytes actually read is not checked; a short read leaves the
+                // rest of the prefix at zero.
+                reader.Read(msgLength, 0, 4);
+                int length = BitConverter.ToInt32(msgLength, 0);
+
+                // A zero length is the stop signal for the main loop.
+                if (length == 0)
                 {
-                    // The number of bytes actually read is not checked; a short read leaves the
-                    // rest of the prefix at zero.
-                    reader.Read(slength, 0, 4);
-                    length = BitConverter.ToInt32(slength, 0);
-
-                    // A zero length is the stop signal for the main loop.
-                    if (length == 0)
-                    {
-                        return null;
-                    }
-
-                    buffer = Encoding.UTF8.GetChars(reader.ReadBytes(length));
+                    return null;
                 }
+
+                buffer = Encoding.UTF8.GetChars(reader.ReadBytes(length));
             }
 
             using (var stringReader = new StringReader(new string(buffer)))

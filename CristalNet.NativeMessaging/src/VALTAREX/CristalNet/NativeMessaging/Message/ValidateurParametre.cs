@@ -1,4 +1,3 @@
-using VALTAREX.CristalNet.NativeMessaging;
 using System;
 using System.Globalization;
 
@@ -32,12 +31,12 @@ namespace VALTAREX.CristalNet.NativeMessaging.Message
             // Both base checks run, so a request missing both parameters reports two errors.
             if (!ParametreEstPresentEtNonVide(ConstAction, data))
             {
-                AjouterErreur(ref resultat, ConstAction);
+                AjouterErreur(resultat, ConstAction);
             }
 
             if (!ParametreEstPresentEtNonVide(ConstIdentifiantAppelant, data))
             {
-                AjouterErreur(ref resultat, ConstIdentifiantAppelant);
+                AjouterErreur(resultat, ConstIdentifiantAppelant);
             }
 
             return resultat;
@@ -49,7 +48,7 @@ namespace VALTAREX.CristalNet.NativeMessaging.Message
 
             if (!ParametreEstPresentEtNonVide(ConstTime, data))
             {
-                AjouterErreur(ref resultat, ConstTime);
+                AjouterErreur(resultat, ConstTime);
             }
             else if (!ValiderFormatDate(data))
             {
@@ -58,13 +57,13 @@ namespace VALTAREX.CristalNet.NativeMessaging.Message
 
             if (!ParametreEstPresentEtNonVide(ConstUpn, data))
             {
-                AjouterErreur(ref resultat, ConstUpn);
+                AjouterErreur(resultat, ConstUpn);
             }
 
             // The pin must be present but may be empty or blank, unlike time and upn.
             if (!ParametreEstPresent(ConstPin, data))
             {
-                AjouterErreur(ref resultat, ConstPin);
+                AjouterErreur(resultat, ConstPin);
             }
 
             return resultat;
@@ -76,34 +75,32 @@ namespace VALTAREX.CristalNet.NativeMessaging.Message
 
             if (!ParametreEstPresentEtNonVide(ConstUpn, data))
             {
-                AjouterErreur(ref resultat, ConstUpn);
+                AjouterErreur(resultat, ConstUpn);
             }
 
             return resultat;
         }
 
-        private void AjouterErreur(ref ResultatObtention resultat, string parametreAbsent)
+        private void AjouterErreur(ResultatObtention resultat, string parametreAbsent)
         {
             resultat.AjouterErreur("NativeMessaging-Validation", "Le paramètre " + parametreAbsent + " n'est pas présent", parametreAbsent);
         }
 
         private bool ParametreEstPresentEtNonVide(string nomParametre, JObject data)
         {
-            JToken jToken = null;
             // JSON null gives an empty string from ToString, so a null value counts as absent.
-            return data.TryGetValue(nomParametre, out jToken) && jToken != null && !string.IsNullOrWhiteSpace(jToken.ToString());
+            return data.TryGetValue(nomParametre, out JToken jToken) && jToken != null && !string.IsNullOrWhiteSpace(jToken.ToString());
         }
 
         private bool ParametreEstPresent(string nomParametre, JObject data)
         {
-            JToken jToken = null;
-            return data.TryGetValue(nomParametre, out jToken) && jToken != null;
+            return data.TryGetValue(nomParametre, out JToken jToken) && jToken != null;
         }
 
         private bool ValiderFormatDate(JObject data)
         {
             // The lookup ignores case, while the presence check above uses an exact name match.
-            var time = data.GetValue(ConstTime, StringComparison.InvariantCultureIgnoreCase).ToString(Formatting.None).Trim(new char[] { '"' });
+            var time = data.GetValue(ConstTime, StringComparison.InvariantCultureIgnoreCase).ToString(Formatting.None).Trim('"');
 
             // The pattern string is 24 characters, so anything shorter cannot match, and Substring
             // below would throw.
