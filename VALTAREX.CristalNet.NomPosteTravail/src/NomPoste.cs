@@ -27,11 +27,11 @@ namespace VALTAREX.CristalNet.NomPosteTravail
                     {
                         // Without a direct value, the name is read from the first subkey of Volatile
                         // Environment.
-                        using (var keyByVersion = registryKey.OpenSubKey(registryKey.GetSubKeyNames().First()))
+                        using (var subKey = registryKey.OpenSubKey(registryKey.GetSubKeyNames().First()))
                         {
-                            if (keyByVersion != null && keyByVersion.GetValue("CLIENTNAME") != null)
+                            if (subKey != null && subKey.GetValue("CLIENTNAME") != null)
                             {
-                                computerName = keyByVersion.GetValue("CLIENTNAME").ToString();
+                                computerName = subKey.GetValue("CLIENTNAME").ToString();
                             }
                         }
                     }

@@ -87,9 +87,9 @@ namespace VALTAREX.CristalNet.NativeMessaging.Action
         /// Serializes public fields and properties, including ContientErreurBloquante, so the
         /// caller sees the blocking flag directly.
         /// </summary>
-        private string PreparerReponse(ResultatObtention resultat, string identifiantAppellant)
+        private string PreparerReponse(ResultatObtention resultat, string identifiantAppelant)
         {
-            resultat.IdentifiantAppelant = identifiantAppellant;
+            resultat.IdentifiantAppelant = identifiantAppelant;
             return JsonConvert.SerializeObject(resultat);
         }
     }
